@@ -1,0 +1,11 @@
+using UnityEngine;
+/// <summary>
+/// The game's logger.
+/// </summary>
+public class Debuger
+{
+    public static void LogError(object message)
+    {
+        Debug.LogError(message);
+    }
+}
