@@ -112,12 +112,11 @@ namespace UnityEngine
 
         public Object mainAsset { get; private set; }
 
+        /// <summary>
+        /// The stand-in holds nothing beside the main asset that it could release.
+        /// </summary>
         public void Unload(bool unloadAllLoadedObjects)
         {
-            if (unloadAllLoadedObjects)
-            {
-                mainAsset = null;
-            }
         }
     }
 
