@@ -31,7 +31,7 @@ public class UpdateManagerTests : IDisposable
     string m_Hold = string.Empty;
     UpdateManager m_Manager;
     bool m_Moved, m_Complete;
-    int m_Progress;
+    readonly List<(float Current, float Updated)> m_Sizes = new List<(float Current, float Updated)>();
 
     public UpdateManagerTests()
     {
@@ -154,7 +154,7 @@ public class UpdateManagerTests : IDisposable
 
     void CheckUpdater()
     {
-        m_Manager.InitUpdateEvent(delegate { m_Complete = true; }, delegate { m_Progress++; });
+        m_Manager.InitUpdateEvent(delegate { m_Complete = true; }, delegate { m_Sizes.Add((m_Manager.CurrentUpdateSize, m_Manager.UpdatedSize)); });
         m_Manager.CheckUpdater();
     }
 
@@ -204,7 +204,9 @@ public class UpdateManagerTests : IDisposable
         Assert.Equal(new[] { A.ID, B.ID, D.ID }, list.Keys.OrderBy(id => id));
         Assert.Equal(Md5(B2.Text), (string)list[B.ID].Attribute("Md5"));
         Assert.Equal("1", (string)list[D.ID].Attribute("InCache"));
-        Assert.True(m_Progress > 0);
+        float size = (B2.Text.Length + D.Text.Length) / (1024f * 1024f);
+        Assert.Equal((size, 0f), m_Sizes.First());
+        Assert.Equal((size, size), m_Sizes.Last());
     }
 
     [Fact]
@@ -256,13 +258,24 @@ public class UpdateManagerTests : IDisposable
         Assert.Equal(0, Requests(B.ID) + Requests(D.ID));
     }
 
-    [Fact]
-    public void DownLoadAPKWritesTheInstallationPack()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void DownLoadAPKWritesTheInstallationPackAndInstallsOnlyThat(bool served)
     {
-        File.WriteAllText(m_Root + "/server/launch.apk", "pack");
+        if (served)
+        {
+            File.WriteAllText(m_Root + "/server/launch.apk", "pack");
+        }
+        StringWriter output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
         m_Manager.StartCoroutine(m_Manager.DownLoadAPK(m_Url + "/launch.apk"));
-        Assert.True(RunUntil(() => UpdatePanel.Shown.Count == 0));
-        Assert.Equal("pack", File.ReadAllText(Application.persistentDataPath + "/launch.apk"));
+        bool done = RunUntil(() => UpdatePanel.Shown.Count == 0);
+        Console.SetOut(console);
+        Assert.True(done);
+        Assert.Equal(served, File.Exists(Application.persistentDataPath + "/launch.apk") && File.ReadAllText(Application.persistentDataPath + "/launch.apk") == "pack");
+        Assert.Equal(served, output.ToString().Contains("InstallAPK " + Application.persistentDataPath + "/launch.apk"));
     }
 
     [Fact]
@@ -306,13 +319,22 @@ public class UpdateManagerTests : IDisposable
         Assert.Empty(UpdatePanel.Shown);
     }
 
-    [Fact]
-    public void ABundleThatFailsItsMd5IsAskedForThreeTimesAndNeverWritten()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ABundleThatFailsItsMd5OrDownloadThreeTimesIsNeverWrittenAndFailsTheUpdate(bool served)
     {
         Launch();
         File.WriteAllText(m_Server + B.ID, "broken");
+        if (!served)
+        {
+            File.Delete(m_Server + B.ID);
+        }
         CheckUpdater();
-        Assert.True(RunUntil(() => m_Complete));
+        Assert.True(RunUntil(() => AlertPanel.Shown.Count > 0));
+        Assert.Equal("Update failed, please check the network..", AlertPanel.Shown.Single().Text);
+        RunUntil(() => false, 20);
+        Assert.False(m_Complete);
         Assert.Equal(3, Requests(B.ID));
         Assert.False(File.Exists(m_Cache + B.ID));
         Assert.Equal(D.Text, File.ReadAllText(m_Cache + D.ID));

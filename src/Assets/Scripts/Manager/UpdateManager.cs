@@ -50,7 +50,7 @@ public class UpdateManager : MonoBehaviour
     public float CurrentUpdateSize
     {
         get {
-            return m_UpdatedSize * 1.0f/ (1024 * 1024);
+            return m_CurrentUpdateSize * 1.0f/ (1024 * 1024);
         }
     }
     private int m_UpdatedSize;
@@ -63,7 +63,7 @@ public class UpdateManager : MonoBehaviour
     {
         get
         {
-            return m_CurrentUpdateSize * 1.0f / (1024 * 1024);
+            return m_UpdatedSize * 1.0f / (1024 * 1024);
         }
     }
 
@@ -478,6 +478,7 @@ public class UpdateManager : MonoBehaviour
         loadView.InitView(true, "Downloading installation pack, please wait…", string.Empty);
         apkWWW =  new WWW(url);
         yield return apkWWW;
+        bool downloaded = false;
 
         if (apkWWW.isDone)
         {
@@ -495,6 +496,7 @@ public class UpdateManager : MonoBehaviour
                         Directory.CreateDirectory(info.DirectoryName);
                     }
                     File.WriteAllBytes(assetLocalPath, apkWWW.bytes);
+                    downloaded = true;
                 }
                 catch (Exception exception)
                 {
@@ -510,7 +512,10 @@ public class UpdateManager : MonoBehaviour
 		apkWWW = null;
 		loadView.Destory();
 		loadView = null;
-        InstallAPK(assetLocalPath);
+        if (downloaded)
+        {
+            InstallAPK(assetLocalPath);
+        }
     }
 
     /// <summary>
@@ -1072,6 +1077,19 @@ public class UpdateManager : MonoBehaviour
                     mCurWWW.Dispose();
                     yield break;
                 }
+            }
+            if (count >= 3)
+            {
+                if (alertView == null)
+                {
+                    alertView = new AlertPanel();
+                }
+                alertView.show("Update failed, please check the network..", "Confirm", delegate
+                {
+                    Application.Quit();
+                });
+                mCurWWW.Dispose();
+                yield break;
             }
             m_UpdatedResNumber++;
             m_UpdatedSize += assetData.Size;
