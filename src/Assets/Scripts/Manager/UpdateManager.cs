@@ -113,7 +113,7 @@ public class UpdateManager : MonoBehaviour
         updateComplete = UpdateComplete;
     }
 
-	private Dictionary<string,int> dic ;   
+	private Dictionary<string,int> m_FailCountDic ;   
     public void DisposeUpdate()
     {
  
@@ -556,7 +556,7 @@ public class UpdateManager : MonoBehaviour
             }
             alertView.show(string.Format("You're currently under non-WiFi status, confirm to update [00b41e]{0}KB[-] resource?", CountUpdateRes()), "Confirm", "Cancel", delegate
             {
-				dic = new Dictionary<string,int>();
+				m_FailCountDic = new Dictionary<string,int>();
 				StartCoroutine(UpdateNewRes(m_UpdateResList));
                 alertView.Destory();
                 alertView = null;
@@ -567,7 +567,7 @@ public class UpdateManager : MonoBehaviour
         }
         else
         {
-			dic = new Dictionary<string,int>();
+			m_FailCountDic = new Dictionary<string,int>();
             StartCoroutine(UpdateNewRes(m_UpdateResList));
         }
 
@@ -1026,7 +1026,7 @@ public class UpdateManager : MonoBehaviour
     public IEnumerator DownloadAssetBundle(VersionAssetData assetData)
     {
         int count = 0;
-        dic.TryGetValue(assetData.ID, out count);
+        m_FailCountDic.TryGetValue(assetData.ID, out count);
 		string serverFile =  GetAssetServerPath(assetData.ID) + "?" + assetData.Md5 + count;
         WWW mCurWWW = new WWW(serverFile);
         yield return mCurWWW;
@@ -1046,7 +1046,7 @@ public class UpdateManager : MonoBehaviour
                 else
                 {
                     count++;
-                    dic[assetData.ID] = count;
+                    m_FailCountDic[assetData.ID] = count;
                     if (count < 3)
                     {
                         m_UpdateResList.Add(assetData);
@@ -1064,7 +1064,7 @@ public class UpdateManager : MonoBehaviour
             else
             {
                 count++;
-                dic[assetData.ID] = count;
+                m_FailCountDic[assetData.ID] = count;
                 if (count < 3)
                 {
                     m_UpdateResList.Add(assetData);
