@@ -215,7 +215,7 @@ public class UpdateManager : MonoBehaviour
         }
         return "ResVersion";
     }
-    private bool CheckIsDone()
+    private bool UsesResVersion2()
     {
         if (GameSetting.Develop == 3 && !m_UpdateResByGame && !GameSetting.isDone)
         {
@@ -824,7 +824,7 @@ public class UpdateManager : MonoBehaviour
             var deleteList = new List<string>();
             foreach (string key in m_LocalRVLDic.Keys)
             {
-                if (!m_ServerRVLDic.ContainsKey(key) && !CheckIsDone())
+                if (!m_ServerRVLDic.ContainsKey(key) && !UsesResVersion2())
                 {
                     deleteList.Add(key);
                 }
