@@ -840,14 +840,11 @@ public class UpdateManager : MonoBehaviour
        
         if (list != null && list.Count > 0)
         {
-            string id = string.Empty;
-            string assetLocalPath = string.Empty;
             foreach (string key in list)
             {
-                id = key;
-                assetLocalPath = GetAssetLocalPath(m_LocalRVLDic[id].ID);
+                string assetLocalPath = GetAssetLocalPath(m_LocalRVLDic[key].ID);
                 DeleteAsset(assetLocalPath);
-                m_LocalRVLDic.Remove(id);
+                m_LocalRVLDic.Remove(key);
             }
         }
         yield return null;
@@ -990,12 +987,11 @@ public class UpdateManager : MonoBehaviour
             {
                 MaxLoad = !m_UpdateResByGame ? 5 : 1;
             }
-            VersionAssetData assetData = null;
 			for (int i = 0; i < list.Count; i++ )
 			{
 				if (i < MaxLoad)
 				{
-					assetData = list[i];
+					VersionAssetData assetData = list[i];
                     m_UpdateResList.Remove(assetData);
 					StartCoroutine(DownloadAssetBundle(assetData));
                     
