@@ -637,7 +637,7 @@ public class UpdateManager : MonoBehaviour
         {
             XmlDocument doc = new XmlDocument();
 
-            doc.CreateXmlDeclaration("1.0", "uft-8", "yes");
+            doc.CreateXmlDeclaration("1.0", "utf-8", "yes");
             XmlElement root = doc.CreateElement("VersionAssets");
             root.SetAttribute("Version", m_LocalVersion);
             GameSetting.ResVersionDic.Clear();
